@@ -14,7 +14,6 @@ using Android.Runtime;
 using Android.Widget;
 using Android.Text;
 using Android.Views;
-using Android.Text.Method;
 using Android.Net;
 using Android.Graphics;
 using Android.Preferences;
@@ -29,8 +28,6 @@ using Zenlanor.Items;
 using Zenlanor.Tools;
 using Zenlanor.Extensions;
 using Zenlanor.Network;
-using Zenlanor.Network.Interfaces;
-using Zenlanor.Interfaces;
 using Android.Support.V7.Widget;
 using Zenlanor.App;
 using System.Net.Security;
@@ -71,6 +68,7 @@ namespace Zenlanor
 			};
 			buttonBookmarks.Click += (sender, args) =>
 			{
+				ShowBookMarkIsPremium();
 			};
 			var toolbar = FindViewById<Android.Support.V7.Widget.Toolbar> (Resource.Id.ZenlanorToolbar);
 			SetSupportActionBar (toolbar);
@@ -472,7 +470,7 @@ namespace Zenlanor
 				var codeJson = "";
 				try
 				{
-					codeJson = await webClientCode.DownloadStringTaskAsync("https://www.sharecodes.example/api/code/" + code);
+					codeJson = await webClientCode.DownloadStringTaskAsync(Globals.ServerUrl + "/api/code/" + code);
 				}
 				catch (Exception ex)
 				{

@@ -298,6 +298,7 @@ namespace Zenlanor.Adapter
                     builder.SetPositiveButton("Get Pro Key", (EventHandler<DialogClickEventArgs>) null);
                     progress = builder.Create();
                     progress.SetCancelable(false);
+                    progress.SetOnKeyListener(new ProgressDialogBackbuttonCancel(_context));
                     progress.Window.SetGravity(GravityFlags.Top);
                     progress.Show();
                     progress.GetButton((int) DialogButtonType.Positive).Click += (sender, args) =>
