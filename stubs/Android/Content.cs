@@ -131,8 +131,7 @@ namespace Android.Content.PM
 
     public enum LaunchMode
     {
-        Multiple,
-        SingleTop,
+        SingleTop = 1,
     }
 
     public class PackageInfo
@@ -236,7 +235,6 @@ namespace Android.Content
 
     public interface IDialogInterface
     {
-        void Dismiss();
     }
 
     public interface IDialogInterfaceOnKeyListener

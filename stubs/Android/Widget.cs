@@ -13,8 +13,7 @@ namespace Android.Widget
 {
     public enum ChoiceMode
     {
-        None,
-        Single,
+        Single = 1,
     }
 
     public enum ToastLength

@@ -19,13 +19,17 @@ namespace Zenlanor.Tests
     /// </summary>
     public abstract class AppTest : IDisposable
     {
-        static readonly string Root = Path.Combine(Path.GetTempPath(), "zenlanor-tests-" + Environment.ProcessId);
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "zenlanor-tests");
         protected static readonly string Downloads = Path.Combine(Root, "sdcard", "Zenlanor", "Downloads");
         protected readonly string Data = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         protected readonly CodeServer Server;
 
         static AppTest()
         {
+            if (Directory.Exists(Root))
+            {
+                Directory.Delete(Root, true);
+            }
             Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", Path.Combine(Root, "sdcard"));
             Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(Root, "data"));
         }
