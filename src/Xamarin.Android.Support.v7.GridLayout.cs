@@ -307,13 +307,16 @@ namespace Zenlanor
 			dialog.DismissEvent += (sender, args) =>
 			{
 				var selected = bookmarks.FirstOrDefault(x => x.IsSelected == true);
+				if(selected != null)
+				{
+					bookmarks.Move(bookmarks.IndexOf(selected), 0);
+				}
 				bookmarksJson = JsonConvert.SerializeObject(bookmarks);
 				var editor = prefs.Edit();
 				editor.PutString("Bookmarks",bookmarksJson);
 				editor.Apply();
 				if(selected != null)
 				{
-					bookmarks.Move(bookmarks.IndexOf(selected), 0);
 					_txtCode.Text = selected.Code;
 					ProcessInput();
 				}
@@ -439,6 +442,9 @@ namespace Zenlanor
 
 		private async void ProcessInput()
 		{
+			if (_res == null) {
+				return;
+			}
 			if (_res.update == "on")
 			{
 				var currentVersion = (int)_res.server_app_version;
@@ -488,6 +494,7 @@ namespace Zenlanor
 					MetricsManager.TrackEvent(TrackEventName, Properties, Measurements);
 					DismissProgressDialog();
 					Dialogs.ShowMsg(this, "An error has occurred", ex.Message + "\n\nPlease make sure you have an active internet connection.", true);
+					_uiButtonContinue.Enabled = true;
 					return;
 				}
 				swCode.Stop();
@@ -524,6 +531,7 @@ namespace Zenlanor
 					MetricsManager.TrackEvent(TrackEventName, Properties, Measurements);
 					DismissProgressDialog();
 					Dialogs.ShowMsg(this, "An error has occurred", ex.Message + "\n\nPlease try again.", true);
+					_uiButtonContinue.Enabled = true;
 					return;
 				}
 				sws.Stop();

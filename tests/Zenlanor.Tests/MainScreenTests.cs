@@ -63,6 +63,17 @@ namespace Zenlanor.Tests
             EnterCode("DEMO2024");
             See("Please make sure you have an active internet connection.");
             Assert.Single(Device.Activities);
+            Assert.Contains("btnContinue [Continue]\n", Device.Screen());
+        }
+
+        [Fact]
+        public void ContinueBeforeTheConfigurationHasLoadedWaitsForIt()
+        {
+            Start();
+            EnterCode("DEMO2024");
+            See("btnExtra [Read more]");
+            Device.Tap("btnContinue");
+            See("titleTextView \"Demo Package\"");
         }
 
         [Fact]
