@@ -23,8 +23,8 @@ namespace Zenlanor.Tools
         }
 
         /// <summary>
-        /// Completes only when the positive button is pressed; a back-press or outside tap on a
-        /// cancelable dialog never sets the result, so the awaiting caller stays suspended.
+        /// Completes when the dialog closes: by its button, or by a back-press or outside tap on a
+        /// cancelable dialog.
         /// </summary>
         public static async System.Threading.Tasks.Task ShowMsgAsync(Context context, string title, string message, bool cancable = true)
         {
@@ -36,7 +36,9 @@ namespace Zenlanor.Tools
             // SetResult throws if called twice, but the dialog closes after the first press so
             // this runs once per dialog.
             builder.SetPositiveButton("Dismiss", (s, args) => { tcs.SetResult(true); });
-            builder.Create().Show();
+            var dialog = builder.Create();
+            dialog.DismissEvent += (s, args) => { tcs.TrySetResult(true); };
+            dialog.Show();
 
             // wait for the user interaction
             await tcs.Task;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Android.Content;
 using Android.Host;
 using Newtonsoft.Json.Linq;
@@ -212,6 +213,16 @@ namespace Zenlanor.Tests
             See("btnExtra [Read more]");
             EnterCode("DEMO2024");
             See("-- dialog: Update required");
+        }
+
+        [Fact]
+        public void AnAwaitedCancelableMessageEndsWhenBackClosesIt()
+        {
+            StartMain();
+            var shown = (Task)typeof(MainActivity).Assembly.GetType("Zenlanor.Tools.Dialogs").GetMethod("ShowMsgAsync").Invoke(null, new object[] { Device.Top, "Note", "Read me", true });
+            See("-- dialog: Note");
+            Device.Back();
+            Assert.True(Device.RunUntil(() => shown.IsCompleted, 10000));
         }
 
         [Fact]
