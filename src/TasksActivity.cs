@@ -62,6 +62,8 @@ namespace Zenlanor
         /// </summary>
         protected override void OnCreate(Bundle savedInstanceState)
         {
+            base.OnCreate(savedInstanceState);
+
             // First check to see if this is not really the first activity to be run.
             // If so, then just quietly close down this extra instance and go back to the
             // activity that was already active. Don't want it to look like we have multiple
@@ -72,7 +74,6 @@ namespace Zenlanor
                 Finish();
                 return;
             }
-            base.OnCreate(savedInstanceState);
 
             // Certificates are accepted only when there are no SSL policy errors. The handler is
             // added every time OnCreate runs past the guard above.
