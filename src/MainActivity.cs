@@ -151,8 +151,7 @@ namespace Zenlanor
 						{
 							try
 							{
-								var ActionView = "android.intent.action.VIEW";
-								Intent intent = new Intent(ActionView, Android.Net.Uri.Parse((string)_res.front_message_link));
+								Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse((string)_res.front_message_link));
 								StartActivity(intent);
 
 								string TrackEventName = "FrontMessageActionButtonClicked";
@@ -390,20 +389,19 @@ namespace Zenlanor
 				MetricsManager.TrackEvent(TrackEventName, Properties, Measurements);
 				try
 				{
-					var ActionView = "android.intent.action.VIEW";
 					Android.Net.Uri uri = Android.Net.Uri.Parse ("https://www.sharecodes.example");
-					Intent intent = new Intent (ActionView, uri);
+					Intent intent = new Intent (Intent.ActionView, uri);
 					StartActivity (intent);
 				}
 				catch (Exception ex) {
-					string TrackEventNamex = "StartWebpageIntentException";
-					Dictionary<string, string> Propertiesx = new Dictionary<string, string>() {
+					string ExceptionEventName = "StartWebpageIntentException";
+					Dictionary<string, string> ExceptionProperties = new Dictionary<string, string>() {
 						{ "Error", ex.Message },
 					};
-					Dictionary<string, double> Measurementsx = new Dictionary<string, double>() {
+					Dictionary<string, double> ExceptionMeasurements = new Dictionary<string, double>() {
 						{ "AppTime", ApplicationEx.Current.GetAppTimeInSeconds },
 					};
-					MetricsManager.TrackEvent(TrackEventNamex, Propertiesx, Measurementsx);
+					MetricsManager.TrackEvent(ExceptionEventName, ExceptionProperties, ExceptionMeasurements);
 				}
 			});
 			builder.SetNegativeButton("Dismiss",(s, args) =>
@@ -498,18 +496,17 @@ namespace Zenlanor
 					return;
 				}
 				swCode.Stop();
-				string TrackEventNam3 = "AcquireDroidAdminCode";
-				var Propertie3 = new Dictionary<string, string>()
+				string AcquiredEventName = "AcquireDroidAdminCode";
+				var AcquiredProperties = new Dictionary<string, string>()
 				{
 					{ "Code", code },
 				};
-				var Measuremen3t = new Dictionary<string, double>()
+				var AcquiredMeasurements = new Dictionary<string, double>()
 				{
 					{ "time", swCode.ElapsedMilliseconds },
 					{ "AppTime", ApplicationEx.Current.GetAppTimeInSeconds },
 				};
-				MetricsManager.TrackEvent(TrackEventNam3, Propertie3, Measuremen3t);
-				Stopwatch sws = Stopwatch.StartNew();
+				MetricsManager.TrackEvent(AcquiredEventName, AcquiredProperties, AcquiredMeasurements);
 				dynamic codeJObject;
 				try
 				{
@@ -534,7 +531,6 @@ namespace Zenlanor
 					_uiButtonContinue.Enabled = true;
 					return;
 				}
-				sws.Stop();
 
 				DismissProgressDialog();
 				if ((string)codeJObject.status == "200")
@@ -564,7 +560,7 @@ namespace Zenlanor
 						MetricsManager.TrackEvent(TrackEventName, Properties, Measurements);
 					}
 
-					var pinEnabled = codeJObject.package_pin_status == "on" ? true : false;
+					bool pinEnabled = codeJObject.package_pin_status == "on";
 					if (pinEnabled) {
 						string TrackEventName = "PinLockActive";
 						var Properties = new Dictionary<string, string>()
@@ -688,9 +684,8 @@ namespace Zenlanor
 					btnActionPin.Visibility = ViewStates.Visible;
 					btnActionPin.Click += (sender, args) => {
 						try {
-							var ActionView = "android.intent.action.VIEW";
 							Android.Net.Uri uri = Android.Net.Uri.Parse (actionUrl);
-							Intent intent = new Intent (ActionView, uri);
+							Intent intent = new Intent (Intent.ActionView, uri);
 							StartActivity (intent);
 						}
 						catch (Exception ex) {
