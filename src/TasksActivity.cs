@@ -131,8 +131,7 @@ namespace Zenlanor
             }
 
             // The "apks" array of the Config extra is mapped directly to TaskInfo entries.
-            var tasksAsset = configData.apks;
-            List<TaskInfo> tasks = (List<TaskInfo>)tasksAsset.ToObject<List<TaskInfo>>();
+            List<TaskInfo> tasks = configData.apks.ToObject<List<TaskInfo>>();
 
             // Set Influencer Flags and Timeout values-------------------------------------------------------
             // Receives Options from main
@@ -149,7 +148,7 @@ namespace Zenlanor
 
             // Only the exact string "on" enables the dynamic message. Any other value, or a
             // missing one, disables it.
-            messageStatus = optionsData.message_status == "on" ? true : false;
+            messageStatus = optionsData.message_status == "on";
             // This value and the next are used as Task.Delay timeouts, in milliseconds.
             messageDelay = optionsData.message_timer;
             statusPollingTimeout = optionsData.influencer_timer;
@@ -370,8 +369,8 @@ namespace Zenlanor
                         { "AppTime", ApplicationEx.Current.GetAppTimeInSeconds }
                                 });
 
-                // The source turns the dialog button into an awaitable, so the caller resumes only
-                // after the user answers.
+                // tcs turns the dialog button into an awaitable, so the caller resumes only after
+                // the user answers.
                 TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
                 AlertDialog.Builder messageBuilder = new AlertDialog.Builder(this);
