@@ -32,27 +32,26 @@ namespace Zenlanor.Adapter
     {
         private readonly Activity _context;
         private readonly bool _throttling;
-        private readonly List<TaskInfo> _mItem = new List<TaskInfo>();
+        private readonly List<TaskInfo> _items = new List<TaskInfo>();
 
         /// <summary>
         /// The flag arrives inverted: passing notThrottling as false turns on the single-download
         /// upgrade dialog.
         /// </summary>
-        public TasksListAdapter(Activity mcontext, List<TaskInfo> mItems, bool notThrottling)
+        public TasksListAdapter(Activity context, List<TaskInfo> items, bool notThrottling)
         {
-            var throttling = !notThrottling;
             // The fresh list is cleared and then replaced by the caller's list, which stays
-            // shared, so later changes the caller makes to mItems show up here.
-            _mItem.Clear();
-            _mItem = mItems;
-            _context = mcontext;
-            _throttling = throttling;
+            // shared, so later changes the caller makes to items show up here.
+            _items.Clear();
+            _items = items;
+            _context = context;
+            _throttling = !notThrottling;
             NotifyDataSetChanged();
         }
 
-        public override TaskInfo this[int position] => _mItem[position];
+        public override TaskInfo this[int position] => _items[position];
 
-        public override int Count => _mItem.Count;
+        public override int Count => _items.Count;
 
         public Context MContext { get; private set; }
 
@@ -63,7 +62,7 @@ namespace Zenlanor.Adapter
 
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
-            var currItem = _mItem[position];
+            var currItem = _items[position];
 
             View view;
             // Initializes View and adds its function
