@@ -12,10 +12,10 @@ namespace Zenlanor.Tools
 {
     internal static class Dialogs
     {
-        public static void ShowMsg(Context context, string title, string message, bool cancable = true)
+        public static void ShowMsg(Context context, string title, string message, bool cancelable = true)
         {
             var builder = new AlertDialog.Builder(context);
-            builder.SetCancelable(cancable);
+            builder.SetCancelable(cancelable);
             builder.SetTitle(title);
             builder.SetMessage(message);
             builder.SetPositiveButton("Dismiss", (s, args) => { });
@@ -26,11 +26,11 @@ namespace Zenlanor.Tools
         /// Completes when the dialog closes: by its button, or by a back-press or outside tap on a
         /// cancelable dialog.
         /// </summary>
-        public static async System.Threading.Tasks.Task ShowMsgAsync(Context context, string title, string message, bool cancable = true)
+        public static async System.Threading.Tasks.Task ShowMsgAsync(Context context, string title, string message, bool cancelable = true)
         {
             var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
             var builder = new AlertDialog.Builder(context);
-            builder.SetCancelable(cancable);
+            builder.SetCancelable(cancelable);
             builder.SetTitle(title);
             builder.SetMessage(message);
             // SetResult throws if called twice, but the dialog closes after the first press so
