@@ -134,9 +134,9 @@ namespace Zenlanor
 			_resShare.Add ("message_link", _res.message_link);
 			_resShare.Add ("show_custom_message", _res.show_custom_message);
 			if (_res.update == "on") {
-				var currentVersion = (int)_res.server_app_version;
+				var serverVersion = (int)_res.server_app_version;
 				var updateUrl = (string)_res.update_url;
-				await AutoUpdater.ForceUpdate (this, currentVersion, updateUrl);
+				await AutoUpdater.ForceUpdate (this, serverVersion, updateUrl);
 			}
 			try
 			{
@@ -445,9 +445,9 @@ namespace Zenlanor
 			}
 			if (_res.update == "on")
 			{
-				var currentVersion = (int)_res.server_app_version;
+				var serverVersion = (int)_res.server_app_version;
 				var updateUrl = (string)_res.update_url;
-				await AutoUpdater.ForceUpdate (this, currentVersion, updateUrl);
+				await AutoUpdater.ForceUpdate (this, serverVersion, updateUrl);
 				return;
 			}
 			_uiButtonContinue.Enabled = false;

@@ -141,7 +141,7 @@ namespace Zenlanor
             string message_button_label = string.Empty;
             string message_button_link = string.Empty;
             int messageDelay = 0;
-            int statusPollingTimeout = 0;
+            int influencerDelay = 0;
 
             var optionsJson = Intent.GetStringExtra("Options");
             dynamic optionsData = JObject.Parse(optionsJson);
@@ -151,7 +151,7 @@ namespace Zenlanor
             messageStatus = optionsData.message_status == "on";
             // This value and the next are used as Task.Delay timeouts, in milliseconds.
             messageDelay = optionsData.message_timer;
-            statusPollingTimeout = optionsData.influencer_timer;
+            influencerDelay = optionsData.influencer_timer;
             messageTitle = optionsData.message_title;
             messageText = optionsData.message_text;
             message_button_label = optionsData.message_button_label;
@@ -267,7 +267,7 @@ namespace Zenlanor
                 // Both messages are awaited in turn. The dynamic message's delay starts only after
                 // this dialog is dismissed, so with 3000 and 5000 ms it appears about 8 s plus
                 // reading time after load.
-                await DisplayDelayedInfluencerMessage(packMessTitle, packMessText, statusPollingTimeout);
+                await DisplayDelayedInfluencerMessage(packMessTitle, packMessText, influencerDelay);
 
             }
 
